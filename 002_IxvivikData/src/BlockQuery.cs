@@ -3,8 +3,6 @@ using System.Data;
 using Microsoft.Data.Sqlite;
 using Ixvivik.Core.Blocks;
 using Ixvivik.Core.Localization;
-using Ixvivik.Core.Model;
-using Ixvivik.Core.Utilities;
 
 namespace Ixvivik.Data;
 

@@ -177,7 +177,7 @@ public sealed class ImportService(Database db, UndoHistory? history = null)
             foreach (var link in plan.Links)
             {
                 var created = RelationalEngine.LinkCore(c, tx, Naming.NewId(), plan.Target.Collection.Id,
-                    link.Target.Collection.Id, Cardinality.OneToMany, FormulaId(plan.Sheet, link.Column), Naming.NewId(),
+                    link.Target.Collection.Id, Cardinality.ManyToOne, FormulaId(plan.Sheet, link.Column), Naming.NewId(),
                     FieldName(link.Column.Name, 0), plan.Target.Collection.Name, true);
                 link.FieldId = created.FromFieldId;
                 link.FkColumn = created.FkColumn;

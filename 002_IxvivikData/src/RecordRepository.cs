@@ -612,7 +612,7 @@ public sealed class RecordRepository
         // One-to-many stores the target in FkColumn on the from side: one column, no join table
         // to walk. Any other cardinality reads the junction, whose direction depends on which
         // side asks.
-        string sql = relation.Cardinality == Cardinality.OneToMany
+        string sql = relation.Cardinality == Cardinality.ManyToOne
             ? $"SELECT id, {Naming.Quote(relation.FkColumn)} FROM {Naming.Quote(Naming.Table(relation.FromCollectionId))} " +
               $"WHERE _deleted = 0 AND {Naming.Quote(relation.FkColumn)} IS NOT NULL"
             : $"SELECT from_id, to_id FROM {Naming.Quote(relation.JunctionTable)}";

@@ -94,7 +94,7 @@ internal sealed record DeleteCollectionOp(string CollectionId) : UndoOp
     /// letting redo bring back the whole cascade.
     /// </summary>
     public override void Apply(UndoSession s) =>
-        RelationalEngine.DeleteCollectionCore(s.Connection, s.Transaction, CollectionId, notify: true, s.Journal);
+        RelationalEngine.DeleteCollectionCore(s.Connection, s.Transaction, CollectionId, true, s.Journal);
 }
 
 /// <summary>Rename a collection. Inverse: rename back.</summary>
@@ -106,7 +106,7 @@ internal sealed record RenameCollectionOp(string CollectionId, string Name) : Un
     public override IEnumerable<string> Collections => [CollectionId];
 
     public override void Apply(UndoSession s) =>
-        RelationalEngine.RenameCollectionCore(s.Connection, s.Transaction, CollectionId, Name, notify: true, s.Journal);
+        RelationalEngine.RenameCollectionCore(s.Connection, s.Transaction, CollectionId, Name, true, s.Journal);
 }
 
 /// <summary>Remove a field.</summary>
@@ -118,7 +118,7 @@ internal sealed record DeleteFieldOp(string FieldId, string CollectionId) : Undo
     public override IEnumerable<string> Collections => [CollectionId];
 
     public override void Apply(UndoSession s) =>
-        RelationalEngine.DeleteFieldCore(s.Connection, s.Transaction, FieldId, notify: true, s.Journal);
+        RelationalEngine.DeleteFieldCore(s.Connection, s.Transaction, FieldId, true, s.Journal);
 }
 
 /// <summary>Rename a field. Inverse: rename back.</summary>
@@ -130,7 +130,7 @@ internal sealed record RenameFieldOp(string FieldId, string CollectionId, string
     /// The journal receives the name being replaced, so replaying the inverse renames back again.
     /// </summary>
     public override void Apply(UndoSession s) =>
-        RelationalEngine.RenameFieldCore(s.Connection, s.Transaction, FieldId, Name, notify: true, s.Journal);
+        RelationalEngine.RenameFieldCore(s.Connection, s.Transaction, FieldId, Name, true, s.Journal);
 }
 
 /// <summary>Change the title field.</summary>
@@ -142,7 +142,7 @@ internal sealed record SetTitleOp(string FieldId, string CollectionId) : UndoOp
     public override IEnumerable<string> Collections => [CollectionId];
 
     public override void Apply(UndoSession s) =>
-        RelationalEngine.SetTitleCore(s.Connection, s.Transaction, FieldId, notify: true, s.Journal);
+        RelationalEngine.SetTitleCore(s.Connection, s.Transaction, FieldId, true, s.Journal);
 }
 
 /// <summary>Change a field's options. Inverse: set the previous options.</summary>
@@ -154,7 +154,7 @@ internal sealed record SetOptionsOp(string FieldId, string CollectionId, IReadOn
     /// Options are applied as a whole list, and the list being replaced is what gets journaled.
     /// </summary>
     public override void Apply(UndoSession s) =>
-        RelationalEngine.SetOptionsCore(s.Connection, s.Transaction, FieldId, Options, notify: true, s.Journal);
+        RelationalEngine.SetOptionsCore(s.Connection, s.Transaction, FieldId, Options, true, s.Journal);
 }
 
 /// <summary>Change a field's formula configuration. Inverse: restore
@@ -167,5 +167,5 @@ internal sealed record SetFormulaOp(string FieldId, string CollectionId, string?
     /// A null TypeKey is passed through as is; Config is restored exactly as it was stored.
     /// </summary>
     public override void Apply(UndoSession s) =>
-        RelationalEngine.SetFormulaCore(s.Connection, s.Transaction, FieldId, TypeKey, Config, notify: true, s.Journal);
+        RelationalEngine.SetFormulaCore(s.Connection, s.Transaction, FieldId, TypeKey, Config, true, s.Journal);
 }

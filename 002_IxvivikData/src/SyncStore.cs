@@ -2,7 +2,6 @@ using System.Linq;
 using Microsoft.Data.Sqlite;
 using Ixvivik.Core.Relational;
 using Ixvivik.Core.Schema;
-using Ixvivik.Core.Sync;
 using Ixvivik.Core.Types;
 
 namespace Ixvivik.Data;
@@ -149,7 +148,7 @@ public sealed class SyncStore
         // The keys are copied with ToList before deleting, because each deletion changes the
         // schema being iterated.
         foreach (var name in RelationalEngine.LoadSchema(c, tx).Collections.Keys.ToList())
-            RelationalEngine.DeleteCollectionCore(c, tx, name, permanent: false);
+            RelationalEngine.DeleteCollectionCore(c, tx, name, log: false);
         // _blocks and _outbox are cleared in the same transaction as the collections, so no queued
         // operation refers to data that is gone.
         Sql.Run(c, "DELETE FROM _blocks; DELETE FROM _outbox;", tx);

@@ -10,7 +10,7 @@ internal sealed record ReorderOp(string CollectionId, IReadOnlyList<string> Fiel
 
     public override void Apply(UndoSession s) =>
         RelationalEngine.ReorderFieldsCore(s.Connection, s.Transaction, CollectionId,
-            FieldIds, journal: true, s.Journal);
+            FieldIds, true, s.Journal);
 }
 
 /// <summary>
@@ -26,7 +26,7 @@ internal sealed record ChangeTypeOp(string FieldId, string CollectionId, string 
         // Stored values are put back only when the type change reports it was applied; otherwise
         // the column keeps its current values.
         if (RelationalEngine.ChangeTypeCore(s.Connection, s.Transaction, FieldId, TypeKey, Config, Column,
-            journal: true, s.Journal))
+            true, s.Journal))
             UndoData.SetColumn(s, CollectionId, Column, FieldId, Values);
     }
 }
@@ -49,10 +49,10 @@ internal sealed record RestoreFieldOp(string CollectionId, FieldState Field, IRe
         // If the collection no longer exists the op does nothing, so undo of a field deletion
         // inside a since-deleted collection is skipped rather than failing.
         if (!Sql.Exists(cn, "SELECT 1 FROM _collections WHERE id = @id", tx, [("@id", CollectionId)])) return;
-        var f = RelationalEngine.AddFieldCore(cn, tx, Field.Id, CollectionId, Field.Name, Field.TypeKey, Field.Config, Field.IsTitle, journal: true, s.Journal, Field.Column);
+        var f = RelationalEngine.AddFieldCore(cn, tx, Field.Id, CollectionId, Field.Name, Field.TypeKey, Field.Config, Field.IsTitle, true, s.Journal, Field.Column);
         // Reorder runs after the add because the re-created field starts at whatever place the add
         // gives it; replaying the stored order puts it back in its exact slot.
-        RelationalEngine.ReorderFieldsCore(cn, tx, CollectionId, Order, journal: true, s.Journal);
+        RelationalEngine.ReorderFieldsCore(cn, tx, CollectionId, Order, true, s.Journal);
         // Values are written only when the restored field has a column; a field without one has no
         // per-record values to set.
         if (f.ColumnName is { } col) UndoData.SetColumn(s, CollectionId, col, Field.Id, Values);

@@ -17,3 +17,11 @@ public sealed record RoutingPrefs
     /// </summary>
     public static RoutingPrefs Default => new();
 }
+
+/// <summary>The values of <see cref="RoutingPrefs.Mode"/>.</summary>
+public static class RoutingMode
+{
+    public const int Off = 0;        // ВСЕ через туннель
+    public const int Whitelist = 1;  // ТОЛЬКО эти
+    public const int Direct = 2;     // КРОМЕ этих
+}

@@ -9,6 +9,8 @@ namespace Ixvivik.Core.Blocks;
 /// <summary>
 /// A step in an inquiry, described by serializable data and applied, in order,
 /// to a <see cref="QueryPlan"/>.
+/// Instrucciones apiladas sobre una colección hasta señalar qué se calcula
+/// con ellas.
 /// </summary>
 [JsonPolymorphic(TypeDiscriminatorPropertyName = "kind")]
 [JsonDerivedType(typeof(FilterBlock), "filter")]
@@ -18,11 +20,23 @@ public abstract class Block
 {
     public string Id { get; set; } = Naming.NewId();
 
+    /// <summary>
+    /// Stage is not saved. It follows from the concrete type, which the "kind" discriminator
+    /// records.
+    /// </summary>
     [JsonIgnore]
     public abstract BlockStage Stage { get; }
 
+    /// <summary>
+    /// Comprueba el campo y su tipo de datos, y añade su parte al plan de la
+    /// consulta.
+    /// </summary>
     public abstract void Apply(QueryPlan plan, SchemaModel schema);
 
+    /// <summary>
+    /// Busca el campo en la colección del reporte; si no está, anota el error
+    /// y devuelve null.
+    /// </summary>
     /// The field a block operates on, or null when none is chosen, it no longer
     /// exists or it is a link; the problem is reported under the block's name.
     protected static Field? Resolve(QueryPlan plan, string? fieldId, string blockName)

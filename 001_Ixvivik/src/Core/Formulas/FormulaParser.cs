@@ -280,8 +280,8 @@ public sealed class FormulaParser
             if (TryRowPart(out int secondRow, out bool secondAbsolute)
                 && (_pos >= _text.Length || !char.IsLetter(_text[_pos])))
                 return new RangeNode(
-                    new CellNode(sheet, firstRow, -1, firstAbsolute),
-                    new CellNode(sheet, secondRow, -1, secondAbsolute));
+                    new CellNode(sheet, firstRow, -1, firstAbsolute, false),
+                    new CellNode(sheet, secondRow, -1, secondAbsolute, false));
         }
         // On any failure the position goes back to where it started, leaving the text for the
         // number reader.
