@@ -66,6 +66,10 @@ public sealed record TypeChangePreview(int Values, int Lost,
 public sealed record OutboxEntry(long Seq, string Entity, string Op,
     string? CollectionId, string RecordId, string PayloadJson);
 
+/// <summary>Un cambio que llegó de otro aparato, para aplicarlo aquí en el orden en que vino.</summary>
+public sealed record AppliedChange(string Entity, string Op, string CollectionId, string RecordId,
+    System.Text.Json.JsonElement Payload);
+
 /// <summary>
 /// Cuántas colecciones y cuántos registros hay en el aparato, ya pasados a palabras. Es el
 /// decir del cuadro de Configuración y de la vista de datos, que antes se montaban cada uno

@@ -333,7 +333,7 @@ public sealed class ImportService(Database db, UndoHistory? history = null)
                 // The links travel as the values of their columns; the payload's own list stays empty.
                 record.Parameters["@p"].Value = JsonSerializer.Serialize(new
                 {
-                    id = pending.Id, updated_at = now, values, links = new Dictionary<string, List<string>>(),
+                    id = pending.Id, updatedAt = now, values, links = new Dictionary<string, List<string>>(),
                 });
                 record.ExecuteNonQuery();
                 // Progress is reported every 250 records. The total is counted before the loop, so

@@ -327,6 +327,24 @@ public sealed class RelationalEngine(Database db, UndoHistory? history = null)
         });
     }
 
+    /// Applies what other devices pushed, in the order it came: schema ops here, record ops
+    /// through RecordRepository.ApplyRemote against the schema as it stands by then.
+    public void ApplyRemoteChanges(IEnumerable<AppliedChange> changes)
+    {
+        var records = new RecordRepository(_db);
+        SchemaModel? schema = null;
+        foreach (var change in changes)
+        {
+            if (change.Entity == "schema")
+            {
+                ApplyRemoteSchema(change.Op, change.Payload);
+                schema = null;
+            }
+            else if (change.Entity == "record")
+                records.ApplyRemote(schema ??= LoadSchema(), change.Op, change.CollectionId, change.Payload);
+        }
+    }
+
     /// Applies a schema op that came from another client through the outbox, replaying it by id.
     /// Does not log to the outbox, it arrived from there.
     public void ApplyRemoteSchema(string op, JsonElement p)

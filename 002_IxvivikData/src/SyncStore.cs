@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Microsoft.Data.Sqlite;
 using Ixvivik.Core.Relational;
@@ -17,7 +18,7 @@ public sealed class SyncStore
 
     // ---- outbox ----------------------------------------------------------
 
-    public IReadOnlyList<OutboxEntry> Peek(int max)
+    public IReadOnlyList<OutboxEntry> PendingOutbox(int max = 500)
     {
         using var c = _db.Open();
         // Returns at most max entries, oldest first by seq, so the caller gets the prefix that
@@ -41,8 +42,9 @@ public sealed class SyncStore
     /// Deletes every entry with seq up to and including upToSeq, so confirming the last sent entry
     /// also clears all earlier ones.
     /// </summary>
-    public void Remove(long upToSeq)
+    public void MarkSent(IEnumerable<long> seqs)
     {
+        var upToSeq = seqs.Max();
         using var c = _db.Open();
         Sql.Run(c, "DELETE FROM _outbox WHERE seq <= @s", null, ("@s", upToSeq));
     }
@@ -88,6 +90,32 @@ public sealed class SyncStore
 
     public string? AccountId => GetState("account_id");
     public string? AccountEmail => GetState("account_email");
+
+    /// <summary>Con qué se sincroniza este aparato; null mientras no hay cuenta vinculada.</summary>
+    public SyncConnection? Connection() => AccountId is null ? null
+        : new SyncConnection(GetOrCreateDeviceId(),
+            Enum.TryParse<SyncRole>(GetState("role"), out var role) ? role : SyncRole.Writer);
+
+    /// <summary>Si el administrador de la cuenta le quitó la escritura a este aparato.</summary>
+    public bool IsWriterDisabled() => GetState("writer_disabled") == "1";
+
+    /// <summary>El cursor de descarga guardado: desde dónde se pide lo nuevo.</summary>
+    public long LastPulledSeq() => long.TryParse(GetState("pull_cursor"), out var seq) ? seq : 0;
+
+    /// <summary>Guarda el cursor de descarga y la hora de esta sincronización.</summary>
+    public void AdvancePull(long cursor)
+    {
+        using var c = _db.Open();
+        using var tx = c.BeginTransaction();
+        SetState(c, tx, "pull_cursor", cursor.ToString(CultureInfo.InvariantCulture));
+        SetState(c, tx, "synced_at", Sql.Now());
+        tx.Commit();
+    }
+
+    /// <summary>La última sincronización completa, en hora local; null si no hubo ninguna.</summary>
+    public DateTime? LastSyncedAt() =>
+        DateTime.TryParse(GetState("synced_at"), CultureInfo.InvariantCulture,
+            DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var at) ? at.ToLocalTime() : null;
 
     /// <summary>Resumen liviano para la UI.</summary>
     public DataSummary Summary()
@@ -171,8 +199,8 @@ public sealed class SyncStore
             foreach (var f in col.Fields.Where(f => f.Link == null))
                 Sql.Outbox(c, tx, "schema", "field.add", col.Id, null, new
                 {
-                    id = f.Id, collection = col.Id, name = f.Name, type = f.TypeKey, config = f.ConfigJson,
-                    title = f.IsTitle, column = f.ColumnName,
+                    id = f.Id, collectionId = col.Id, name = f.Name, typeKey = f.TypeKey, config = f.ConfigJson,
+                    isTitle = f.IsTitle, column = f.ColumnName,
                 });
         }
 
@@ -182,15 +210,15 @@ public sealed class SyncStore
             if (fieldById.TryGetValue(rel.FromFieldId, out var from) && fieldById.TryGetValue(rel.ToFieldId, out var to))
                 Sql.Outbox(c, tx, "schema", "relation.link", rel.FromCollectionId, null, new
                 {
-                    id = rel.Id, from = rel.FromCollectionId, to = rel.ToCollectionId,
+                    id = rel.Id, fromId = rel.FromCollectionId, toId = rel.ToCollectionId,
                     cardinality = rel.Cardinality.ToString(),
-                    fromField = from.Id, toField = to.Id, fromName = from.Name, toName = to.Name,
+                    fromFieldId = from.Id, toFieldId = to.Id, fromName = from.Name, toName = to.Name,
                 });
 
         // field.order goes last in the schema phase, because the order list includes the link
         // fields that relation.link has just created.
         foreach (var col in collections)
-            Sql.Outbox(c, tx, "schema", "field.order", col.Id, null, new { id = col.Id, order = col.Fields.Select(f => f.Id).ToList() });
+            Sql.Outbox(c, tx, "schema", "field.order", col.Id, null, new { collectionId = col.Id, fieldIds = col.Fields.Select(f => f.Id).ToList() });
 
         // 2. registros (sin los links, que van después)
         var alive = new Dictionary<string, HashSet<string>>();
@@ -289,3 +317,9 @@ public sealed class SyncStore
             target is not null && alive.TryGetValue(field.Link!.TargetCollectionId, out var to) && to.Contains(target);
     }
 }
+
+/// <summary>Lo que puede hacer este aparato en la cuenta.</summary>
+public enum SyncRole { Writer, Reader }
+
+/// <summary>La cuenta vinculada vista desde este aparato.</summary>
+public sealed record SyncConnection(string DeviceId, SyncRole Role);

@@ -78,7 +78,7 @@ internal static class UndoData
                 new
                 {
                     id,
-                    updated_at = s.Now,
+                    updatedAt = s.Now,
                     values = new Dictionary<string, object?> { [fieldId] = value },
                     links = new Dictionary<string, List<string>>()
                 });

@@ -67,10 +67,10 @@ internal sealed record RestoreCollectionOp(
                 Sql.Outbox(c, tx, "record", "upsert", CollectionId, r.Id,
                     new
                     {
-                        identifier = r.Id,
-                        occurredAt = s.Now,
+                        id = r.Id,
+                        updatedAt = s.Now,
                         values = forPayload,
-                        relations = new Dictionary<string, List<string>>()
+                        links = new Dictionary<string, List<string>>()
                     });
         }
     }
@@ -131,10 +131,10 @@ internal sealed record RestoreRelationOp(
                 Sql.Outbox(c, tx, "record", "upsert", r.FromCollectionId, grp.Key,
                     new
                     {
-                        identifier = grp.Key,
-                        occurredAt = s.Now,
+                        id = grp.Key,
+                        updatedAt = s.Now,
                         values = new Dictionary<string, object?>(),
-                        relations = new Dictionary<string, List<string>>
+                        links = new Dictionary<string, List<string>>
                         {
                             [r.Id] = grp.Select(p => p.To).ToList()
                         }

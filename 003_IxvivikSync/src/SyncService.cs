@@ -51,7 +51,7 @@ public sealed class SyncService
                 var dropped = _store.PendingOutbox(max: int.MaxValue);
                 // Marked as sent without pushing, which keeps them from being pushed on a later
                 // run.
-                if (dropped.Count > 0) _store.MarkSent(dropped.Select(e => e.Id));
+                if (dropped.Count > 0) _store.MarkSent(dropped.Select(e => e.Seq));
             }
             else
             {
@@ -62,7 +62,7 @@ public sealed class SyncService
                     await _transport.PushAsync(new PushRequest(account.DeviceId, changes), ct);
                     // Marked only after PushAsync returns, so a failed push leaves them pending
                     // for the next run.
-                    _store.MarkSent(pending.Select(e => e.Id));
+                    _store.MarkSent(pending.Select(e => e.Seq));
                 }
             }
 
