@@ -907,9 +907,9 @@ public sealed class RelationalEngine(Database db, UndoHistory? history = null)
             case "text":
                 int longest = UndoData.ReadColumn(c, tx, f.CollectionId, f.ColumnName!)
                     .Select(v => TypeConversion.Text(v.Value, f.Type).Trim().Length).DefaultIfEmpty(0).Max();
-                // With a longest value of 150 characters the config becomes {"maxLength":150}. At
+                // With a longest value of 150 characters the config becomes {"max":150}. At
                 // 120 or less the config is null.
-                return longest <= 120 ? null : JsonSerializer.Serialize(new { maxLength = longest });
+                return longest <= 120 ? null : JsonSerializer.Serialize(new { max = longest });
             case "choice":
                 var offered = DistinctValues(c, tx, f);
                 return JsonSerializer.Serialize(new {

@@ -906,7 +906,7 @@ public static class ImportAnalyzer
                 // The cap is rounded up to tens and kept between 120 and 10000. A longest of 135
                 // gives 140. A longest of 50 gives 120, the default, which is saved as no config.
                 int cap = Math.Clamp(((longest + 9) / 10) * 10, 120, 10000);
-                return cap == 120 ? null : JsonSerializer.Serialize(new { maxLength = cap });
+                return cap == 120 ? null : JsonSerializer.Serialize(new { max = cap });
 
             case "choice":
                 var options = cells.Where(c => !CellConverter.IsEmpty(c))
