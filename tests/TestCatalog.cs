@@ -1,5 +1,8 @@
 using Ixvivik.Data;
 
+// Loc's language is one for the whole process: tests that choose it must not overlap others.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ixvivik.Tests;
 
 /// <summary>A fresh catalog file and the engine parts the host app makes on it.</summary>
