@@ -1,9 +1,9 @@
-using Ixvivik.Core.Import;
 using Ixvivik.Data;
+using Ixvivik.Example;
 
 namespace Ixvivik.Tests;
 
-/// <summary>A spreadsheet read as the host does: header row and column types from ImportAnalyzer.</summary>
+/// <summary>A spreadsheet file imported the way the example host does it.</summary>
 internal static class TestImport
 {
     public static ImportOutcome Csv(ImportService import, string name, string content) =>
@@ -17,17 +17,5 @@ internal static class TestImport
         return path;
     }
 
-    public static ImportOutcome File(ImportService import, string name, string path)
-    {
-        var sheet = SpreadsheetReader.Read(path)[0];
-        var header = ImportAnalyzer.DetectHeaderRow(sheet);
-        var rows = sheet.Rows.Skip(header + 1).ToList();
-        var columns = Enumerable.Range(0, sheet.Width).Select(i =>
-        {
-            var title = ImportAnalyzer.CleanHeader(sheet.Rows[header].Cells[i]);
-            var type = ImportAnalyzer.Infer(title, rows.Select(r => i < r.Cells.Length ? r.Cells[i] : null).ToList(), sheet.FormatOf(i));
-            return new ImportColumn(title, type.TypeKey, type.ConfigJson, i == 0, i);
-        }).ToList();
-        return import.Import(name, columns, rows);
-    }
+    public static ImportOutcome File(ImportService import, string name, string path) => SheetImport.Run(import, path, name);
 }
