@@ -7,7 +7,7 @@ namespace Ixvivik.Tests;
 
 /// <summary>
 /// Writes the smallest xlsx a spreadsheet program would: one sheet, text as inline strings,
-/// numbers, and formulas as ("=A2*B2", cached value). A "A1:A2" entry in merges merges those cells.
+/// numbers, Excel errors, and formulas as ("=A2*B2", cached value). A "A1:A2" entry in merges merges those cells.
 /// </summary>
 internal static class TestXlsx
 {
@@ -43,6 +43,7 @@ internal static class TestXlsx
                 data.Append(rows[r][c] switch
                 {
                     null => "",
+                    Ixvivik.Core.Import.ExcelError e => $"<c r=\"{at}\" t=\"e\"><v>{SecurityElement.Escape(e.Code)}</v></c>",
                     string s => $"<c r=\"{at}\" t=\"inlineStr\"><is><t>{SecurityElement.Escape(s)}</t></is></c>",
                     ValueTuple<string, double> f => $"<c r=\"{at}\"><f>{SecurityElement.Escape(f.Item1[1..])}</f><v>{f.Item2.ToString(CultureInfo.InvariantCulture)}</v></c>",
                     var n => $"<c r=\"{at}\"><v>{Convert.ToString(n, CultureInfo.InvariantCulture)}</v></c>",
