@@ -36,9 +36,9 @@ public abstract class Block
     /// <summary>
     /// Busca el campo en la colección del reporte; si no está, anota el error
     /// y devuelve null.
-    /// </summary>
     /// The field a block operates on, or null when none is chosen, it no longer
     /// exists or it is a link; the problem is reported under the block's name.
+    /// </summary>
     protected static Field? Resolve(QueryPlan plan, string? fieldId, string blockName)
     {
         // Null or empty both mean no field was dropped on the block yet.
