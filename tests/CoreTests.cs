@@ -58,10 +58,7 @@ public class CoreTests
     [Fact]
     public void BlockPipeline_SavesReloadsAndCompiles_WithUserFacingErrors()
     {
-        var (db, engine, records) = TestCatalog.Open();
-        DemoSeeder.SeedIfEmpty(engine, records);
-        var schema = engine.LoadSchema();
-        var orders = schema.Collections.Values.Single(c => c.Name == "Pedidos");
+        var (db, _, _, schema, orders) = TestCatalog.Demo("Pedidos");
         string Id(string name) => orders.Fields.Single(f => f.Name == name).Id;
         var pipeline = new BlockPipeline
         {
@@ -164,10 +161,7 @@ public class CoreTests
     [Fact]
     public void RecordText_TitleSummary_AndAccentBlindSearch()
     {
-        var (_, engine, records) = TestCatalog.Open();
-        DemoSeeder.SeedIfEmpty(engine, records);
-        var schema = engine.LoadSchema();
-        var orders = schema.Collections.Values.Single(c => c.Name == "Pedidos");
+        var (_, _, records, schema, orders) = TestCatalog.Demo("Pedidos");
         var lamp = records.List(schema, orders).Single(r => RecordText.Title(orders, r) == "Lámpara de bronce");
         Assert.StartsWith("Camila Ruiz  ·  $27,800.00  ·  ", RecordText.Summary(orders, lamp));
         var terms = TextSearch.Terms("LAMPARA camila");

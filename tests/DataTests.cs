@@ -10,9 +10,6 @@ public class DataTests
 {
     public DataTests() => CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
 
-    private static Field FieldNamed(SchemaModel schema, string collection, string field) =>
-        schema.Collections.Values.Single(c => c.Name == collection).Fields.Single(f => f.Name == field);
-
     [Fact]
     public void Catalog_SqlFunctions_WorkThroughFormulas()
     {
@@ -86,11 +83,8 @@ public class DataTests
     [Fact]
     public void Records_SaveBatchListGetCountOptionsAndDelete()
     {
-        var (_, engine, records) = TestCatalog.Open();
-        DemoSeeder.SeedIfEmpty(engine, records);
-        var schema = engine.LoadSchema();
-        var clients = schema.Collections.Values.Single(c => c.Name == "Clientes");
-        var city = FieldNamed(schema, "Clientes", "Ciudad");
+        var (_, _, records, schema, clients) = TestCatalog.Demo("Clientes");
+        var city = clients.Fields.Single(f => f.Name == "Ciudad");
         var rows = records.List(schema, clients);
         var changed = records.SaveChanges(clients,
         [
