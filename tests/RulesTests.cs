@@ -49,6 +49,29 @@ public class RulesTests
     }
 
     [Fact]
+    public void Formula_OnEmptyFields_OnlyAnEmptyTestAnswers()
+    {
+        var (_, engine, records) = TestCatalog.Open();
+        var col = engine.CreateCollection("Compras");
+        var date = engine.AddField(col.Id, "Fecha de compra", "date");
+        var qty = engine.AddField(col.Id, "Cantidad", "integer");
+        var blank = engine.AddComputedField(col.Id, "Sin fecha", "ESBLANCO([Fecha de compra])");
+        var label = engine.AddComputedField(col.Id, "Estado", "SI([Fecha de compra] = \"\"; \"sin fecha\"; \"con fecha\")");
+        var product = engine.AddComputedField(col.Id, "Total", "[Cantidad] * [Cantidad]");
+        var schema = engine.LoadSchema();
+        var compras = schema.Collections[col.Id];
+        records.Save(compras, new RecordRow());
+        var row = new RecordRow();
+        row.Values[date.Id] = "2026-12-01";
+        records.Save(compras, row);
+
+        var shown = records.List(schema, compras).Select(r => (r.Display[blank.Id], r.Display[label.Id], r.Display[product.Id])).OrderBy(t => t.Item1).ToList();
+        Assert.Equal([("No", "con fecha", ""), ("Sí", "sin fecha", "")], shown);
+        var live = records.Calculate(schema, compras, new Dictionary<string, object?> { [qty.Id] = null });
+        Assert.Equal(("Sí", "sin fecha", ""), (live[blank.Id], live[label.Id], live[product.Id]));
+    }
+
+    [Fact]
     public void Filter_RefusesOperatorsTheTypeLacks_AndValuesItCannotParse()
     {
         var (_, engine, _) = TestCatalog.Open();

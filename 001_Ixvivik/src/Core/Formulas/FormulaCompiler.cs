@@ -301,6 +301,16 @@ public static class FormulaCompiler
             return value;
         }
 
+        /// <summary>
+        /// A source that is only tested for being empty does not make the result empty: its own
+        /// check is dropped once, so a second read of the same field keeps it.
+        /// </summary>
+        private Value Tested(Value v)
+        {
+            _emptyChecks.Remove(v.Sql + " IS NULL");
+            return v;
+        }
+
         private FormulaException Missing(FieldNode node, Collection collection)
         {
             if (node.IsId)
@@ -537,7 +547,7 @@ public static class FormulaCompiler
             };
         }
 
-        private static Value Compare(string op, Value a, Value b)
+        private Value Compare(string op, Value a, Value b)
         {
             // Un texto vacío escrito en la fórmula se compara con el vacío de
             // la celda: NULL o texto sin ninguna letra.
@@ -546,7 +556,7 @@ public static class FormulaCompiler
                 var other = a.EmptyText ? b : a;
                 if (op is "=" or "<>")
                 {
-                    var empty = Empty(other);
+                    var empty = Empty(Tested(other));
                     return new Value(op is "=" ? empty : $"(NOT {empty})", ValueKind.Boolean, false);
                 }
             }
@@ -755,7 +765,7 @@ public static class FormulaCompiler
                 case "NOT":
                     return new Value("(NOT " + Condition(args[0], spanish) + ")", ValueKind.Boolean, false);
                 case "ISBLANK":
-                    return new Value(Empty(args[0]), ValueKind.Boolean, false);
+                    return new Value(Empty(Tested(args[0])), ValueKind.Boolean, false);
                 case "TODAY":
                     // Uses local time truncated to midnight, and it never depends on a field.
                     return new Value("julianday('now', 'localtime', 'start of day')", ValueKind.Date, false);
