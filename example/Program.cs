@@ -37,9 +37,9 @@ foreach (var collection in schema.Collections.Values)
 if (args.Length > 1)
 {
     var outcome = SheetImport.Run(import, args[1], Path.GetFileNameWithoutExtension(args[1]));
-    Console.WriteLine($"Imported {outcome.RowsImported} rows from {args[1]}");
+    Console.WriteLine(outcome is null ? $"Nothing to import in {args[1]}" : $"Imported {outcome.RowsImported} rows from {args[1]}");
     schema = engine.LoadSchema();
-    foreach (var created in outcome.Collections)
+    foreach (var created in outcome?.Collections ?? [])
         Print(schema.Collections[created.Id]);
 }
 

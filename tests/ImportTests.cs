@@ -1,4 +1,5 @@
 using Ixvivik.Data;
+using Ixvivik.Example;
 
 namespace Ixvivik.Tests;
 
@@ -16,6 +17,17 @@ public class ImportTests
         var notas = schema.Collections[outcome.FirstCollectionId!];
         var field = notas.Fields.Single(f => f.Name == "Nota");
         Assert.Contains(records.List(schema, notas), r => (string?)r.Values[field.Id] == nota);
+    }
+
+    [Fact]
+    public void SheetWithNoHeaderRow_IsAllData_AndAnEmptyOne_ImportsNothing()
+    {
+        var (db, engine, _) = TestCatalog.Open();
+        var import = new ImportService(db);
+        var outcome = TestImport.Csv(import, "Repetidas", "Cliente,Cantidad,,Cantidad,Notas\nAna,3,,4,urgente\nBruno,5,,6,\nCamila,7,,8,nada\n");
+        Assert.Equal(4, outcome.RowsImported);
+        Assert.Equal("Columna 1", engine.LoadSchema().Collections[outcome.FirstCollectionId!].TitleField!.Name);
+        Assert.Null(SheetImport.Run(import, TestImport.Write(".csv", ""), "Vacía"));
     }
 
     [Fact]

@@ -17,5 +17,5 @@ internal static class TestImport
         return path;
     }
 
-    public static ImportOutcome File(ImportService import, string name, string path) => SheetImport.Run(import, path, name);
+    public static ImportOutcome File(ImportService import, string name, string path) => SheetImport.Run(import, path, name)!;
 }
