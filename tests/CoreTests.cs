@@ -53,6 +53,15 @@ public class CoreTests
         Assert.Equal(1250L, TypeConversion.Convert(12.5, new DecimalType(), new CurrencyType()).Value);
         Assert.Equal("Sí", TypeConversion.Convert(1L, new BooleanType(), new ShortTextType()).Value);
         Assert.Equal(13L, TypeConversion.Convert("12.5", new ShortTextType(), new IntegerType()).Value);
+
+        // Midnight, and a dot where the culture groups thousands with it.
+        Assert.Equal("00:00", DataTypeRegistry.Create("time").Parse("12 am").Value);
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("es-ES");
+        Assert.Equal(12.5, new DecimalType().Parse("12.5").Value);
+        Assert.Equal(1250L, new CurrencyType().Parse("12.5").Value);
+        Assert.Equal(1500L, new IntegerType().Parse("1.500").Value);
+        Assert.False(new IntegerType().Parse("12.5").Ok);
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
     }
 
     [Fact]
@@ -156,6 +165,7 @@ public class CoreTests
             ColumnAt = i => new FormulaColumn("c" + i, "Columna " + i, true, false),
         });
         Assert.Equal("[#c0] * [#c1]", FormulaPrinter.Display(node, f => f.Key));
+        Assert.IsType<RangeNode>(Assert.IsType<CallNode>(FormulaParser.ParseExcel("SUM($2:$3)")).Args[0]);
     }
 
     [Fact]

@@ -216,9 +216,10 @@ public sealed class IxvivikReporter
         try
         {
             var fresh = await IxvivikFunnel.FetchConfigAsync(_code);
-            _manager.WriteConfig(ApplyProbeRouting(ApplyArbiter(fresh)));
+            _manager.WriteConfig(ApplyProbeRouting(ApplyArbiter(SingBoxConfig.DropNodes(fresh, _lastApplied))));
             _session++;
-            _fullConfig = null;
+            // While nodes are excluded the fresh config is the one later reapplies drop them from.
+            _fullConfig = _lastApplied.Count == 0 ? null : fresh;
             _manager.Start();
         }
         catch { /* не вышло — ждём следующего прохода */ }
@@ -316,6 +317,9 @@ public sealed class IxvivikReporter
         {
             err = Classify(e);
         }
+        // A pass of a loop that Stop or a new Start cancelled ends here, before it reports or
+        // heals with the new session's state.
+        ct.ThrowIfCancellationRequested();
         var ms = (int)(DateTime.UtcNow - started).TotalMilliseconds;
 
         // Verdict overrides a successful probe: a dead core or an egress IP equal to the home IP
@@ -343,6 +347,7 @@ public sealed class IxvivikReporter
         Changed?.Invoke();
 
         await ReportAsync(ok, err, ms, transport0);
+        ct.ThrowIfCancellationRequested();
 
         // On failure no throughput test runs; exclusions are only reapplied on passes that reach
         // the end.
@@ -353,6 +358,7 @@ public sealed class IxvivikReporter
         {
             _lastThroughput = DateTime.UtcNow;
             Verdict v = await ProbeThroughputAsync(ct);
+            ct.ThrowIfCancellationRequested();
             if (v == Verdict.Healthy)
             {
                 _reloadBurst = 0;
@@ -398,6 +404,7 @@ public sealed class IxvivikReporter
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, ThroughputUrl);
             using var resp = await Reports.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, probeCancel.Token);
+            if (!resp.IsSuccessStatusCode) return Verdict.Inconclusive;
             using var stream = await resp.Content.ReadAsStreamAsync(probeCancel.Token);
             var buf = new byte[16 * 1024];
             long n = 0;
@@ -405,10 +412,10 @@ public sealed class IxvivikReporter
             {
                 int r;
                 // A read cancelled by the 8 s deadline ends the loop with the bytes so far, which
-                // counts as Throttled; only failures before or outside the read loop give
-                // Inconclusive.
+                // counts as Throttled; a stopped loop, and failures before or outside the read
+                // loop, give Inconclusive.
                 try { r = await stream.ReadAsync(buf, 0, buf.Length, probeCancel.Token); }
-                catch (OperationCanceledException) { break; }
+                catch (OperationCanceledException) when (!ct.IsCancellationRequested) { break; }
                 if (r <= 0) break;
                 n += r;
             }

@@ -202,6 +202,7 @@ public sealed class SingBoxManager
     {
         try { if (_proc is { HasExited: false }) { _proc.Kill(entireProcessTree: true); _proc.WaitForExit(3000); } }
         catch { }
+        _proc?.Dispose();
         // Clearing _proc makes DeathReason return null after a deliberate stop.
         _proc = null;
     }

@@ -106,7 +106,7 @@ public sealed class FormulaParser
             return inner;
         }
 
-        if (ch == '"') return new TextNode(ReadString());
+        if (ch is '"' or '“' or '”') return new TextNode(ReadString());
 
         // In an Excel formula a number may begin with a point: .5 * A1.
         bool numberStart = char.IsDigit(ch)
@@ -344,8 +344,8 @@ public sealed class FormulaParser
         if (sheet is not null && sheet.StartsWith('['))
             throw new FormulaException(Loc.T("Usa datos de otro archivo de Excel."));
 
-        // Rows as the whole argument: SUM(2:3).
-        if (sheet is not null && _pos < _text.Length && (char.IsDigit(_text[_pos]) || _text[_pos] == '$')
+        // Rows as the whole argument: SUM(2:3), SUM(Hoja!2:3) or SUM($2:$3).
+        if (_pos < _text.Length && (char.IsDigit(_text[_pos]) || _text[_pos] == '$')
             && MatchRows(sheet) is { } rows)
             return rows;
 

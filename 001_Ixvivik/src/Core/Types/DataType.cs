@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Ixvivik.Core.Localization;
 
@@ -74,6 +75,14 @@ public abstract class DataType
     /// a successful null.
     /// </summary>
     protected static bool IsBlank(string? s) => string.IsNullOrWhiteSpace(s);
+
+    /// <summary>
+    /// Whether each of the culture's group separators in the text is followed by exactly three
+    /// digits: where "." groups thousands, "1.500" reads as 1500 but "12.5" is not read as 125.
+    /// </summary>
+    protected static bool GroupedByThree(string text, CultureInfo culture) =>
+        text.Split(culture.NumberFormat.NumberGroupSeparator).Skip(1)
+            .All(part => part.Length >= 3 && part[..3].All(char.IsDigit) && (part.Length == 3 || !char.IsDigit(part[3])));
 }
 
 /// <summary>Fábrica de tipos a partir de sus piezas en texto.</summary>

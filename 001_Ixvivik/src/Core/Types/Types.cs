@@ -89,9 +89,10 @@ public sealed class IntegerType : DataType
     {
         if (IsBlank(input)) return ParseResult.Success(null);
         var styles = NumberStyles.AllowLeadingSign | NumberStyles.AllowThousands;
-        // Currency-style and decimal inputs are rejected, so "12,5" fails here. TypeConversion
-        // retries such text as a decimal.
-        return long.TryParse(input.Trim(), styles, CultureInfo.CurrentCulture, out var whole)
+        // Currency-style and decimal inputs are rejected, so "12,5" fails here, and so does "12.5"
+        // where "." groups thousands. TypeConversion retries such text as a decimal.
+        return GroupedByThree(input.Trim(), CultureInfo.CurrentCulture)
+            && long.TryParse(input.Trim(), styles, CultureInfo.CurrentCulture, out var whole)
             ? ParseResult.Success(whole)
             : ParseResult.Fail(Loc.T("Escribe un número entero."));
     }
@@ -115,11 +116,11 @@ public sealed class DecimalType : DataType
         if (IsBlank(input)) return ParseResult.Success(null);
         var text = input.Trim();
         var styles = NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands;
-        // The current culture is tried first, then the invariant one. The result must be finite,
-        // because double parsing can yield infinity for huge inputs such as "1e400"-sized digit
-        // strings.
-        if (!double.TryParse(text, styles, CultureInfo.CurrentCulture, out var value)
-            && !double.TryParse(text, styles, CultureInfo.InvariantCulture, out value))
+        // The current culture is tried first, then the invariant one, each only where its group
+        // separators group thousands. The result must be finite, because double parsing can yield
+        // infinity for huge inputs such as "1e400"-sized digit strings.
+        if (!(GroupedByThree(text, CultureInfo.CurrentCulture) && double.TryParse(text, styles, CultureInfo.CurrentCulture, out var value))
+            && !(GroupedByThree(text, CultureInfo.InvariantCulture) && double.TryParse(text, styles, CultureInfo.InvariantCulture, out value)))
             return ParseResult.Fail(Loc.T("Escribe un número, por ejemplo 12,5."));
         return double.IsFinite(value)
             ? ParseResult.Success(value)
@@ -158,15 +159,14 @@ public sealed class CurrencyType : DataType
         // makes the parse fail.
         var text = input.Replace(Symbol, "").Trim();
         var styles = NumberStyles.Number;
-        // The current culture is tried first and the invariant culture second. In a comma-decimal
-        // culture "12.5" may first be read with "." as a thousands separator, giving 125 and never
-        // reaching the invariant attempt.
-        if (!decimal.TryParse(text, styles, CultureInfo.CurrentCulture, out var amount)
-            && !decimal.TryParse(text, styles, CultureInfo.InvariantCulture, out amount))
+        // The current culture is tried first and the invariant culture second, each only where its
+        // group separators group thousands: in a comma-decimal culture "12.5" is not read as 125
+        // and reaches the invariant attempt.
+        if (!(GroupedByThree(text, CultureInfo.CurrentCulture) && decimal.TryParse(text, styles, CultureInfo.CurrentCulture, out var amount))
+            && !(GroupedByThree(text, CultureInfo.InvariantCulture) && decimal.TryParse(text, styles, CultureInfo.InvariantCulture, out amount)))
             return ParseResult.Fail(Loc.T("Escribe un importe, por ejemplo 1250,50."));
-        // Amounts above 10^18 units are refused so that amount * 100 (at most 10^20 cents) stays
-        // far from the decimal range; the cast to long still needs the value below about 9.2e18
-        // cents.
+        // Amounts above 10^15 units are refused so that amount * 100 (at most 10^17 cents) stays
+        // inside the cast to long, which needs the value below about 9.2e18 cents.
         if (Math.Abs(amount) > 1_000_000_000_000_000m)
             return ParseResult.Fail(Loc.T("Esa cantidad es demasiado grande."));
         // Rounds half away from zero to whole cents: "12,345" becomes 1235 and "-12,345" becomes
@@ -232,7 +232,7 @@ public sealed class TimeType : DataType
     private static readonly Regex Pattern = new(
         // "09:30", "9h", "9h30", "09.30", "09:30:00", "9 am", "2:30pm": la
         // hora es lo único obligatorio; minutos y AM/PM no siempre se dan.
-        @"^(?<h>\d{1,2})(?:[:.h](?<m>\d{2}))?(?::\d{2})?\s*(?:(?<pm>p\.?\s?m\.?)|a\.?\s?m\.?|hs?\.?|hrs\.?|horas)?$",
+        @"^(?<h>\d{1,2})(?:[:.h](?<m>\d{2}))?(?::\d{2})?\s*(?:(?<pm>p\.?\s?m\.?)|(?<am>a\.?\s?m\.?)|hs?\.?|hrs\.?|horas)?$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public override string Key => "time";
@@ -256,8 +256,10 @@ public sealed class TimeType : DataType
         var hours = int.Parse(match.Groups["h"].Value, CultureInfo.InvariantCulture);
         var minutes = match.Groups["m"].Success ? int.Parse(match.Groups["m"].Value, CultureInfo.InvariantCulture) : 0;
         // Con PM, las 12 se quedan como están ("12 pm" es el mediodía) y el
-        // resto se pasa a su mitad alta: 3 pm son las 15.
+        // resto se pasa a su mitad alta: 3 pm son las 15. Con AM, las 12 son
+        // la medianoche: 00.
         if (match.Groups["pm"].Success && hours < 12) hours += 12;
+        if (match.Groups["am"].Success && hours == 12) hours = 0;
         // The pattern lets through hours up to 99 and minutes up to 99, so the range is checked
         // here: "25:00" and "9:75" fail.
         return hours <= 23 && minutes <= 59
