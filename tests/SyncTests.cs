@@ -1,4 +1,5 @@
 using Ixvivik.Core.Import;
+using Ixvivik.Core.Schema;
 using Ixvivik.Data;
 using Ixvivik.Sync;
 using Ixvivik.Sync.Stubs;
@@ -74,6 +75,24 @@ public class SyncTests
         await b.Sync.RunOnceAsync(default);
         Assert.Contains("Ana María Torres", b.Snapshot());
         Assert.Contains("Maderas Sur", b.Snapshot());
+        Assert.Equal(a.Snapshot(), b.Snapshot());
+
+        // Both devices relink one order; the older edit, pulled last by B, does not undo B's.
+        var orders = schema.Collections.Values.Single(c => c.Name == "Pedidos");
+        var seenBy = a.Engine.LinkCollections(orders.Id, clients.Id, Cardinality.ManyToMany, "Vistos por", "Vio").FromFieldId;
+        await a.Sync.RunOnceAsync(default);
+        await b.Sync.RunOnceAsync(default);
+        foreach (var (device, client) in new[] { (a, "Ana María Torres"), (b, "Bruno Díaz") })
+        {
+            schema = device.Engine.LoadSchema();
+            var order = device.Records.List(schema, schema.Collections[orders.Id]).First();
+            order.LinkIds[seenBy] = [device.Records.List(schema, schema.Collections[clients.Id]).Single(r => r.Display[clients.TitleField.Id] == client).Id];
+            device.Records.Save(schema.Collections[orders.Id], order);
+            await Task.Delay(5);
+        }
+        await a.Sync.RunOnceAsync(default);
+        await b.Sync.RunOnceAsync(default);
+        await a.Sync.RunOnceAsync(default);
         Assert.Equal(a.Snapshot(), b.Snapshot());
     }
 

@@ -209,13 +209,14 @@ internal static class FormulaReader
 
     /// <summary>
     /// DTDs are prohibited and no resolver is used, so package XML cannot pull in external
-    /// entities.
+    /// entities. Disposing a reader closes the entry's stream.
     /// </summary>
     private static readonly XmlReaderSettings Settings = new()
     {
         DtdProcessing = DtdProcessing.Prohibit,
         XmlResolver = null,
         IgnoreWhitespace = true,
+        CloseInput = true,
     };
 
     private const string Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";

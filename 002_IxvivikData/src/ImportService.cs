@@ -125,7 +125,7 @@ public sealed class ImportService(Database db, UndoHistory? history = null)
                 var config = column.Formula is null ? column.ConfigJson
                     : Formula.WithFormula(column.ConfigJson, Formula.Rewrite(column.Formula, r => ids.GetValueOrDefault(r, r)));
                 var created = RelationalEngine.AddFieldCore(c, tx, FormulaId(sheet, column), newCollection.Id,
-                    FieldName(column.Name, i), column.TypeKey, config, column == title, true, null, null);
+                    FieldName(column.Name, column.SourceIndex), column.TypeKey, config, column == title, true, null, null);
                 newCollection.Fields.Add(created);
                 plan.Values.Add((column, created));
                 if (column == title) plan.Target.Title = (column, created);
@@ -178,7 +178,7 @@ public sealed class ImportService(Database db, UndoHistory? history = null)
             {
                 var created = RelationalEngine.LinkCore(c, tx, Naming.NewId(), plan.Target.Collection.Id,
                     link.Target.Collection.Id, Cardinality.ManyToOne, FormulaId(plan.Sheet, link.Column), Naming.NewId(),
-                    FieldName(link.Column.Name, 0), plan.Target.Collection.Name, true);
+                    FieldName(link.Column.Name, link.Column.SourceIndex), plan.Target.Collection.Name, true);
                 link.FieldId = created.FromFieldId;
                 link.FkColumn = created.FkColumn;
             }

@@ -415,10 +415,10 @@ public sealed class RecordRepository
             ? cat.GetString() : null;
 
         // A remote upsert always clears _deleted, so a newer edit brings back a record deleted
-        // earlier.
-        UpsertCore(c, tx, collection, id, values, updatedAt, deleted: false, createdAt: createdAt);
+        // earlier. An older one changes nothing, links included.
+        var applied = UpsertCore(c, tx, collection, id, values, updatedAt, deleted: false, createdAt: createdAt);
 
-        if (payload.TryGetProperty("links", out var links) && links.ValueKind == JsonValueKind.Object)
+        if (applied && payload.TryGetProperty("links", out var links) && links.ValueKind == JsonValueKind.Object)
         {
             foreach (var f in collection.Fields.Where(f => f.Link is { Many: true, Reverse: false }))
             {
@@ -525,9 +525,9 @@ public sealed class RecordRepository
 
     /// <summary>
     /// Insert a record, or update it in place when it already exists and the incoming stamp is
-    /// not older than the stored one.
+    /// not older than the stored one; false when an older stamp left the row as it was.
     /// </summary>
-    internal static void UpsertCore(SqliteConnection c, SqliteTransaction? tx, Collection collection, string id,
+    internal static bool UpsertCore(SqliteConnection c, SqliteTransaction? tx, Collection collection, string id,
         IReadOnlyDictionary<string, object?> values, string updatedAt, bool deleted, string? createdAt = null)
     {
         // Only fields present in values are written; a field absent from the dictionary keeps its
@@ -561,7 +561,7 @@ public sealed class RecordRepository
             cmd.Parameters.AddWithValue("@c", createdAt);
         for (int i = 0; i < stored.Count; i++)
             cmd.Parameters.AddWithValue("@v" + i, values[stored[i].Id] ?? DBNull.Value);
-        cmd.ExecuteNonQuery();
+        return cmd.ExecuteNonQuery() > 0;
     }
 
     private static void SetManyLinks(SqliteConnection c, SqliteTransaction? tx, string relationId, string fromRecordId, IEnumerable<string> toIds)

@@ -291,8 +291,9 @@ public sealed class RelationalEngine(Database db, UndoHistory? history = null)
                 unconvertible++;
                 // At most 3 distinct lost values are kept, case-insensitively. A value over 30
                 // characters is cut to 29 plus an ellipsis.
-                if (lost.Count < 3 && !lost.Contains(raw, StringComparer.CurrentCultureIgnoreCase))
-                    lost.Add(raw.Length > 30 ? raw[..29] + "…" : raw);
+                var shown = raw.Length > 30 ? raw[..29] + "…" : raw;
+                if (lost.Count < 3 && !lost.Contains(shown, StringComparer.CurrentCultureIgnoreCase))
+                    lost.Add(shown);
             }
             else if (got.Value != null && (sample == null || sample.Value.From == sample.Value.To))
                 sample = (raw, newType.Format(got.Value));
