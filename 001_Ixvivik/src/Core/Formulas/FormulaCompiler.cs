@@ -128,7 +128,7 @@ public static class FormulaCompiler
                 if (v.Kind == ValueKind.Date) return "date(" + v.Sql + ")";
                 break;
             case TimeType:
-                if (v.Kind == ValueKind.Time) return "ams_time_text(" + v.Sql + ")";
+                if (v.Kind == ValueKind.Time) return SqlFunctions.TimeText + "(" + v.Sql + ")";
                 break;
             case BooleanType:
                 // The CASE keeps NULL as NULL; any other truthy value becomes 1 and a falsy one
@@ -169,9 +169,9 @@ public static class FormulaCompiler
         var text = v.Kind switch
         {
             ValueKind.Text => v.Sql,
-            ValueKind.Number => $"ams_number_text({v.Sql}, {(v.Money ? 1 : 0)})",
-            ValueKind.Date => $"ams_date_text({v.Sql})",
-            ValueKind.Time => $"ams_time_text({v.Sql})",
+            ValueKind.Number => $"{SqlFunctions.NumberText}({v.Sql}, {(v.Money ? 1 : 0)})",
+            ValueKind.Date => $"{SqlFunctions.DateText}({v.Sql})",
+            ValueKind.Time => $"{SqlFunctions.TimeText}({v.Sql})",
             _ => $"(CASE WHEN ({v.Sql}) IS NULL THEN NULL " +
                  $"WHEN ({v.Sql}) THEN {SqlText(Loc.T("Sí"))} ELSE {SqlText(Loc.T("No"))} END)"
         };
@@ -623,7 +623,7 @@ public static class FormulaCompiler
         private Value Call(CallNode node)
         {
             var function = node.Name;
-            var spanish = FormulaFunctions.LocalName(function);
+            var localName = FormulaFunctions.LocalName(function);
             if (FormulaFunctions.Canonical(function) is null)
                 throw new FormulaException(
                     Loc.F("Usa la función {0}, que Forja todavía no calcula.", function));
@@ -638,12 +638,12 @@ public static class FormulaCompiler
                         return new Value(
                             "(" + string.Join(" + ", args.Select(a => a.N)) + ")",
                             ValueKind.Time, false);
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     return new Value(
                         "(" + string.Join(" + ", args.Select(a => a.N)) + ")",
                         ValueKind.Number, false, args.Any(a => a.Money), args.All(a => a.Whole));
                 case "AVERAGE":
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     var countable = string.Join(" + ",
                         args.Select(a => a.Nullable ? "(" + a.Sql + " IS NOT NULL)" : "1"));
                     // Only non-empty arguments are counted. NULLIF turns a zero count into NULL
@@ -657,7 +657,7 @@ public static class FormulaCompiler
                     var kind = args[0].IsNumeric ? ValueKind.Number : args[0].Kind;
                     if (kind == ValueKind.Text || args.Any(a => (a.IsNumeric ? ValueKind.Number : a.Kind) != kind))
                         throw new FormulaException(
-                            Loc.F("{0} compara números, fechas u horas, todos del mismo tipo.", spanish));
+                            Loc.F("{0} compara números, fechas u horas, todos del mismo tipo.", localName));
                     if (args.Count == 1)
                         return args[0]; // MIN o MAX de un solo valor es el mismo valor
                     // SQLite's scalar min()/max() return NULL if any argument is NULL. Each
@@ -674,7 +674,7 @@ public static class FormulaCompiler
                 }
                 case "ROUND":
                 {
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     var number = args[0];
                     // When the digit count comes from a field, it is passed to SQLite as is. Only
                     // a literal can be checked here for sign and wholeness.
@@ -694,12 +694,12 @@ public static class FormulaCompiler
                 }
                 case "ROUNDUP" or "TRUNC" or "ROUNDDOWN":
                 {
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     var number = args[0];
                     if (args.Count == 2 && args[1].Literal is null)
                         throw new FormulaException(
                             Loc.F("En {0} la cantidad de decimales tiene que ser un número fijo, por ejemplo {0}([Precio]; 2).",
-                                spanish));
+                                localName));
                     // A fractional digit count is truncated: 2.9 means 2 digits.
                     var digits = args.Count != 1 ? (int)Math.Truncate(args[1].Literal!.Value) : 0;
                     var factor = Math.Pow(10, digits).ToString("R", CultureInfo.InvariantCulture);
@@ -713,32 +713,32 @@ public static class FormulaCompiler
                     return new Value(expression, ValueKind.Number, false, number.Money, digits <= 0);
                 }
                 case "INT":
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     // INT rounds down toward minus infinity, so INT(-2.5) = -3.
                     return new Value($"floor(round({args[0].N}, 9))", ValueKind.Number, false,
                         args[0].Money, Whole: true);
                 case "ABS":
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     return new Value($"abs({args[0].N})", ValueKind.Number, false, args[0].Money, args[0].Whole);
                 case "MOD":
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     // The result takes the sign of the divisor: MOD(-7; 3) = -7 - 3 · floor(-2.33)
                     // = 2. A zero divisor gives NULL.
                     return new Value(
                         $"({args[0].N} - {args[1].N} * floor({args[0].N} * 1.0 / {args[1].N}))",
                         ValueKind.Number, true, args[0].Money, args[0].Whole && args[1].Whole);
                 case "POWER":
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     return Arithmetic("^", args[0], args[1]);
                 case "SQRT":
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     return new Value($"sqrt({args[0].N})", ValueKind.Number, true);
                 case "IF":
                 {
-                    var condition = Condition(args[0], spanish);
+                    var condition = Condition(args[0], localName);
                     // With no third argument, the "else" branch is NULL of the same type as the
                     // "yes" branch.
-                    var (yes, no) = Merge(args[1], args.Count > 2 ? args[2] : null, spanish);
+                    var (yes, no) = Merge(args[1], args.Count > 2 ? args[2] : null, localName);
                     // The result is nullable because either branch may be NULL. Literal and Label
                     // no longer describe the combined value, so they are cleared.
                     return yes with
@@ -749,7 +749,7 @@ public static class FormulaCompiler
                 }
                 case "IFERROR":
                 {
-                    var (whole, fallback) = Merge(args[0], args[1], spanish);
+                    var (whole, fallback) = Merge(args[0], args[1], localName);
                     return whole with
                     {
                         Sql = $"COALESCE({whole.Sql}, {fallback.Sql})", Nullable = fallback.Nullable, Literal = null,
@@ -758,12 +758,12 @@ public static class FormulaCompiler
                 }
                 case "AND" or "OR":
                 {
-                    var conditions = args.Select(a => Condition(a, spanish)).ToList();
+                    var conditions = args.Select(a => Condition(a, localName)).ToList();
                     var joiner = function == "AND" ? " AND " : " OR ";
                     return new Value("(" + string.Join(joiner, conditions) + ")", ValueKind.Boolean, false);
                 }
                 case "NOT":
-                    return new Value("(NOT " + Condition(args[0], spanish) + ")", ValueKind.Boolean, false);
+                    return new Value("(NOT " + Condition(args[0], localName) + ")", ValueKind.Boolean, false);
                 case "ISBLANK":
                     return new Value(Empty(Tested(args[0])), ValueKind.Boolean, false);
                 case "TODAY":
@@ -771,21 +771,21 @@ public static class FormulaCompiler
                     return new Value("julianday('now', 'localtime', 'start of day')", ValueKind.Date, false);
                 case "DAY" or "MONTH" or "YEAR":
                 {
-                    RequireDate(args[0], spanish);
+                    RequireDate(args[0], localName);
                     var part = function switch { "YEAR" => "%Y", "MONTH" => "%m", _ => "%d" };
                     return new Value($"CAST(strftime('{part}', {args[0].Sql}) AS INTEGER)", ValueKind.Number,
                         true, Whole: true);
                 }
                 case "DATE":
-                    RequireNumbers(args, spanish);
+                    RequireNumbers(args, localName);
                     return new Value(
                         $"julianday(printf('%04d-01-01', {args[0].N}), printf('%+d months', {args[1].N} - 1), " +
                         $"printf('%+d days', {args[2].N} - 1))", ValueKind.Date, true);
                 case "EDATE":
-                    RequireDate(args[0], spanish);
+                    RequireDate(args[0], localName);
                     if (!args[1].IsNumeric)
                         throw new FormulaException(
-                            Loc.F("{0} suma meses: el segundo valor tiene que ser un número.", spanish));
+                            Loc.F("{0} suma meses: el segundo valor tiene que ser un número.", localName));
                     return new Value($"julianday({args[0].Sql}, printf('%+d months', {args[1].N}))",
                         ValueKind.Date, true);
                 case "CONCATENATE":
@@ -795,14 +795,14 @@ public static class FormulaCompiler
                     // upper()/lower() de SQLite solo tratan bien el ASCII:
                     // se usan funciones propias.
                     return new Value(
-                        $"{(function == "UPPER" ? "ams_upper" : function == "LOWER" ? "ams_lower" : function == "PROPER" ? "ams_proper" : "ams_trim")}(" +
+                        $"{(function == "UPPER" ? SqlFunctions.Upper : function == "LOWER" ? SqlFunctions.Lower : function == "PROPER" ? SqlFunctions.Proper : SqlFunctions.Trim)}(" +
                         TextOf(args[0]) + ")", ValueKind.Text, false);
                 case "LEFT":
-                    return new Value($"substr({TextOf(args[0])}, 1, {Count(args, spanish)})",
+                    return new Value($"substr({TextOf(args[0])}, 1, {Count(args, localName)})",
                         ValueKind.Text, false);
                 case "RIGHT":
                 {
-                    var count = Count(args, spanish);
+                    var count = Count(args, localName);
                     // substr with a negative start counts from the end. A count of zero or less is
                     // turned into '' explicitly.
                     return new Value($"(CASE WHEN {count} <= 0 THEN '' ELSE substr({TextOf(args[0])}, -({count})) END)",
@@ -811,7 +811,7 @@ public static class FormulaCompiler
                 case "MID":
                     // Only the position and length must be numbers; the first argument may be
                     // anything and is written as text.
-                    RequireNumbers(args.Skip(1).ToList(), spanish);
+                    RequireNumbers(args.Skip(1).ToList(), localName);
                     return new Value($"substr({TextOf(args[0])}, {args[1].N}, {args[2].N})",
                         ValueKind.Text, false);
                 case "LEN":
@@ -819,7 +819,7 @@ public static class FormulaCompiler
                         Whole: true);
                 default:
                     throw new FormulaException(
-                        Loc.F("Usa la función {0}, que Forja todavía no calcula.", spanish));
+                        Loc.F("Usa la función {0}, que Forja todavía no calcula.", localName));
             }
         }
 

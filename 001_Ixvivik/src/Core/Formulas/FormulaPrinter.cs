@@ -124,7 +124,7 @@ public static class FormulaPrinter
             if (cell.WholeColumn) sb.Append('*');
             else if (cell.RowAbsolute || cell.Sheet is not null) sb.Append(cell.Row.ToString(CultureInfo.InvariantCulture));
             else sb.Append('[').Append((cell.Row - style.Row).ToString(CultureInfo.InvariantCulture)).Append(']');
-            sb.Append('C').Append(cell.WholeRow ? "*" : cell.Column == -2 ? "?" : cell.Column.ToString(CultureInfo.InvariantCulture));
+            sb.Append('C').Append(cell.WholeRow ? "*" : cell.Column == CellNode.Outside ? "?" : cell.Column.ToString(CultureInfo.InvariantCulture));
             return;
         }
         if (!cell.WholeRow) sb.Append(cell.ColumnAbsolute ? "$" : "").Append(ExcelColumn(cell.Column));

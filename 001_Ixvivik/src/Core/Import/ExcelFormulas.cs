@@ -37,7 +37,7 @@ public static class ExcelFormulas
 
     // Al sacar o mover columnas: cada fórmula pasa a su columna nueva y sus
     // celdas de la misma hoja apuntan a la columna nueva; una columna que
-    // ya no está queda marcada con -2.
+    // ya no está queda marcada como CellNode.Outside.
     public static IReadOnlyDictionary<int, FormulaNode> Remap(
       IReadOnlyDictionary<int, FormulaNode> formulas,
       Func<int, int?> map)
@@ -59,11 +59,11 @@ public static class ExcelFormulas
         }
 
         // References to the same sheet follow the column map. A column that no longer maps becomes
-        // -2, which Translator rejects in Cell and Expand. References to other sheets and
+        // CellNode.Outside, which Translator rejects in Cell and Expand. References to other sheets and
         // whole-row references are left as they are. If two source columns map to the same target,
         // the one enumerated later overwrites the earlier one.
         remapped[to] = MapCells(node, cell =>
-          cell.Sheet == null && !cell.WholeRow ? cell with { Column = map(cell.Column) ?? -2 } : cell);
+          cell.Sheet == null && !cell.WholeRow ? cell with { Column = map(cell.Column) ?? CellNode.Outside } : cell);
       }
 
       return remapped.Count == 0 ? null : remapped;
@@ -92,7 +92,7 @@ public static class ExcelFormulas
     public static ExcelColumnFormula Find(IReadOnlyList<SheetRow> rows, int column)
     {
       var found = new List<(SheetRow Row, FormulaNode Node)>();
-      var empty = 0;
+      var typed = 0;
       foreach (SheetRow row in rows)
       {
         if (row.FormulaAt(column) is { } formula)
@@ -101,14 +101,14 @@ public static class ExcelFormulas
         }
         else if (column < row.Cells.Length && !CellConverter.IsEmpty(row.Cells[column]))
         {
-          empty++;
+          typed++;
         }
       }
 
       // Formula rows are not enough on their own: if more rows hold a typed, non-empty value in
       // this column, it is not treated as a formula column. For example, 3 formula rows and 4
       // typed values give null. An equal count still counts as a formula column.
-      if (found.Count == 0 || found.Count < empty)
+      if (found.Count == 0 || found.Count < typed)
       {
         return null;
       }
@@ -123,7 +123,7 @@ public static class ExcelFormulas
       (SheetRow firstRow, FormulaNode node) = dominant.First();
       // The last three arguments are the rows in the dominant shape, the rows with other formulas,
       // and the rows with typed values.
-      return new ExcelColumnFormula(node, firstRow.Number, dominant.Count(), found.Count - dominant.Count(), empty);
+      return new ExcelColumnFormula(node, firstRow.Number, dominant.Count(), found.Count - dominant.Count(), typed);
     }
 
     // Las claves de los campos que `node` usa como números: operandos de
@@ -218,7 +218,7 @@ public static class ExcelFormulas
           throw new FormulaException(Loc.T("usa una fila entera"));
         }
 
-        if (cell.Column == -2)
+        if (cell.Column == CellNode.Outside)
         {
           throw new FormulaException(Loc.T("usa una columna que quedó en otra tabla"));
         }
@@ -359,7 +359,7 @@ public static class ExcelFormulas
           throw new FormulaException(Loc.T("usa otra fila (por ejemplo, un saldo que se arrastra de la fila de arriba)"));
         }
 
-        if (from.Column == -2 || to.Column == -2)
+        if (from.Column == CellNode.Outside || to.Column == CellNode.Outside)
         {
           throw new FormulaException(Loc.T("usa una columna que quedó en otra tabla"));
         }
