@@ -42,7 +42,7 @@ public sealed class BlockPipeline
 
         // The stage decides the order, not the list: a filter dragged below its aggregate still
         // lands in WHERE. OrderBy is stable, so blocks of the same stage keep the user's order.
-        foreach (Block block in Blocks.OrderBy(b => (int)b.Stage))
+        foreach (Block block in Blocks.OrderBy(b => b.Stage))
         {
             block.Apply(plan, schema);
         }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Ixvivik.Core.Formulas;
 using Ixvivik.Core.Localization;
 
 namespace Ixvivik.Core.Formulas;
@@ -456,7 +455,7 @@ public sealed class FormulaParser
         } while (depth > 0);
 
         string inner = text.ToString()[1..^1];
-        // [@Precio] and [#This Row] are the founding record's own column.
+        // [@Precio] and [#This Row] are the current row's own column.
         bool thisRow = inner.Contains("#This Row", StringComparison.OrdinalIgnoreCase) || inner.StartsWith('@');
         string? column = SplitStructured(inner.TrimStart('@'))
             .LastOrDefault(p => !p.StartsWith('#'));

@@ -36,7 +36,7 @@ public static class CellConverter
             : date.ToString("g", CultureInfo.CurrentCulture),
         // Fifteen significant digits: all a double holds exactly.
         double d => d.ToString("G15", CultureInfo.CurrentCulture),
-        float f => ((double)f).ToString("G7", CultureInfo.CurrentCulture),
+        float f => f.ToString("G7", CultureInfo.CurrentCulture),
         _ => cell is IFormattable f2 ? f2.ToString(null, CultureInfo.CurrentCulture) ?? "" : cell.ToString() ?? "",
     };
 
