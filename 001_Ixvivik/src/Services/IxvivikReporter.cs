@@ -341,12 +341,12 @@ public sealed class IxvivikReporter
         }
         else _lastLie = "";
 
-        var (node0, transport0) = await _manager.SelectedAsync();
-        UpdateLabels(node0, transport0);
+        var (node, transport) = await _manager.SelectedAsync();
+        UpdateLabels(node, transport);
         EgressHealthy = ok;
         Changed?.Invoke();
 
-        await ReportAsync(ok, err, ms, transport0);
+        await ReportAsync(ok, err, ms, transport);
         ct.ThrowIfCancellationRequested();
 
         // On failure no throughput test runs; exclusions are only reapplied on passes that reach
@@ -362,17 +362,17 @@ public sealed class IxvivikReporter
             if (v == Verdict.Healthy)
             {
                 _reloadBurst = 0;
-                NoteDelivery(node0, transport0, true);
-                await ArbiterObserveAsync(node0, transport0);
+                NoteDelivery(node, transport, true);
+                await ArbiterObserveAsync(node, transport);
             }
             else if (v == Verdict.Throttled)
             {
                 EgressHealthy = false;
                 Changed?.Invoke();
-                NoteDelivery(node0, transport0, false);
-                await ReportThrottleAsync(node0, transport0);
-                await ReportActionAsync("throttled", "поток замёрз под нагрузкой", node0, transport0);
-                HandleThrottle(SingBoxConfig.ExcludeKeyFor(node0, transport0));
+                NoteDelivery(node, transport, false);
+                await ReportThrottleAsync(node, transport);
+                await ReportActionAsync("throttled", "поток замёрз под нагрузкой", node, transport);
+                HandleThrottle(SingBoxConfig.ExcludeKeyFor(node, transport));
             }
         }
         MaybeReapply();
@@ -433,26 +433,24 @@ public sealed class IxvivikReporter
     /// up to MaxReloads in a row; after that fall back to self-heal.</summary>
     private void HandleThrottle(string key)
     {
-        var k = key;
         // Exclusions are capped at MaxReloads in a row; the counter is reset only by a Healthy
         // throughput result, and past the cap or with no key it falls back to self-heal.
-        if (!string.IsNullOrEmpty(k) && _reloadBurst < MaxReloads)
+        if (!string.IsNullOrEmpty(key) && _reloadBurst < MaxReloads)
         {
             // The local ban is recorded before any network report so the reload below already
             // drops the node.
-            _excluded[k] = DateTime.UtcNow.AddSeconds(CooldownSec); // локальный стоп ДО сети
+            _excluded[key] = DateTime.UtcNow.AddSeconds(CooldownSec); // локальный стоп ДО сети
             _reloadBurst++;
             ApplyExclusions();
             _ = ReportActionAsync("node_exclude",
-                k == "CDN" ? "CDN не везёт объём, ухожу с него"
-                           : "узел задушен, ухожу с него", k);
+                key == SingBoxConfig.CdnKey ? "CDN не везёт объём, ухожу с него"
+                                            : "узел задушен, ухожу с него", key);
         }
         else
         {
             // Лимит исключений исчерпан: отдаём автолечению.
-            const string tag = "latch_noserver";
-            _ = ReportActionAsync(tag,
-                $"исчерпано: исключений={_reloadBurst} узел={(string.IsNullOrEmpty(k) ? "неизвестен" : k)}");
+            _ = ReportActionAsync("latch_noserver",
+                $"исчерпано: исключений={_reloadBurst} узел={(string.IsNullOrEmpty(key) ? "неизвестен" : key)}");
             _ = SelfHealAsync();
         }
     }
@@ -497,9 +495,7 @@ public sealed class IxvivikReporter
         // reads as "E→nil" — and reporting THAT as the attempt's node blames
         // whatever random node the user picked. Retry a beat; if selection is
         // truly unknown, say so rather than lie.
-        var (nodeRaw, transportRaw) = await AwaitSelectionAsync();
-        var node = nodeRaw;
-        var rail = transportRaw;
+        var (node, rail) = await AwaitSelectionAsync();
         var payload = new
         {
             node, rail, proto,

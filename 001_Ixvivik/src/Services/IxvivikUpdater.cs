@@ -169,12 +169,12 @@ public static class IxvivikUpdater
             resp.EnsureSuccessStatusCode();
 
             // HTML вместо .exe отвергается сразу.
-            var ttype = resp.Content.Headers.ContentType?.MediaType ?? "";
+            var mediaType = resp.Content.Headers.ContentType?.MediaType ?? "";
             // A missing Content-Type gives an empty string and passes.
-            if (ttype.StartsWith("text/", StringComparison.OrdinalIgnoreCase)
-                || ttype.Contains("html", StringComparison.OrdinalIgnoreCase))
+            if (mediaType.StartsWith("text/", StringComparison.OrdinalIgnoreCase)
+                || mediaType.Contains("html", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException(
-                    string.Format(Ixvivik.Resources.Strings.UpdWrongType, ttype));
+                    string.Format(Ixvivik.Resources.Strings.UpdWrongType, mediaType));
 
             // Without Content-Length the manifest size stands in. With size 40000000, a total of
             // 19999999 is rejected and 20000000 passes. Larger files are not rejected here.

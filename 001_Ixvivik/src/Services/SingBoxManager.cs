@@ -208,7 +208,7 @@ public sealed class SingBoxManager
     }
 
     /// <summary>Currently selected outbound in clash_api, resolved to (selected node id, selected transport id).</summary>
-    public async Task<(string node, string transport)> SelectedAsync()
+    public async Task<(string Node, string Transport)> SelectedAsync()
     {
         try
         {
