@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
+using Ixvivik.Core.Formulas;
 using Ixvivik.Core.Types;
 
 namespace Ixvivik.Data;
@@ -71,7 +72,7 @@ public sealed class Database
         // Money (money == 1) uses N2 with group separators. Other numbers print whole values below
         // 1e15 without decimals and all others with up to ten decimals, so 3.0 gives "3" and 2.5
         // gives "2.5". NULL and NaN give NULL.
-        c.CreateFunction<double?, long, string?>("ams_number_text",
+        c.CreateFunction<double?, long, string?>(SqlFunctions.NumberText,
             (x, money) => x is { } value && !double.IsNaN(value) ? money == 1
                 ? value.ToString("N2", culture)
                 : value.ToString(Math.Abs(value) < 1e15 && value == Math.Floor(value)
@@ -80,11 +81,11 @@ public sealed class Database
         // The argument is a Julian day number. Subtracting 2415018.5 converts it to an OLE
         // Automation date, so 2415020.5 becomes 2, which is 1900-01-01. Values outside the open
         // range, and NULL, give NULL.
-        c.CreateFunction<double?, string?>("ams_date_text", jd =>
+        c.CreateFunction<double?, string?>(SqlFunctions.DateText, jd =>
             jd is > 2415020d and < 5373484d
                 ? DateTime.FromOADate(jd.Value - 2415018.5).ToString("d", culture)
                 : null, isDeterministic: true);
-        c.CreateFunction<double?, string?>("ams_time_text", fraction =>
+        c.CreateFunction<double?, string?>(SqlFunctions.TimeText, fraction =>
         {
             if (fraction is not { } value || double.IsNaN(value) || double.IsInfinity(value))
                 return null;
@@ -96,13 +97,13 @@ public sealed class Database
             if (minutes < 0L) minutes += 1440L;
             return TimeType.ToText(TimeSpan.FromMinutes(minutes));
         }, isDeterministic: true);
-        c.CreateFunction<string?, string?>("ams_upper", s => s?.ToUpper(culture), isDeterministic: true);
-        c.CreateFunction<string?, string?>("ams_lower", s => s?.ToLower(culture), isDeterministic: true);
-        c.CreateFunction<string?, string?>("ams_proper", s =>
+        c.CreateFunction<string?, string?>(SqlFunctions.Upper, s => s?.ToUpper(culture), isDeterministic: true);
+        c.CreateFunction<string?, string?>(SqlFunctions.Lower, s => s?.ToLower(culture), isDeterministic: true);
+        c.CreateFunction<string?, string?>(SqlFunctions.Proper, s =>
             s is null ? null : culture.TextInfo.ToTitleCase(s.ToLower(culture)), isDeterministic: true);
         // Trims the ends and collapses runs of plain spaces to one space. Tabs and other
         // whitespace inside the text are left as they are.
-        c.CreateFunction<string?, string?>("ams_trim", s =>
+        c.CreateFunction<string?, string?>(SqlFunctions.Trim, s =>
             s is null ? null : Spaces.Replace(s.Trim(), " "), isDeterministic: true);
     }
 

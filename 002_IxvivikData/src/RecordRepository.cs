@@ -191,7 +191,7 @@ public sealed class RecordRepository
         int known;
         // A batch paste names each id; an id already present is an update, not an addition, and
         // distinct new ids add up to at most as many rows as listed.
-        using (var exists = Sql.Cmd(c, $"SELECT 1 FROM {table} WHERE id = @id AND _deleted = 0", tx, ("@id", (object?)"")))
+        using (var exists = Sql.Cmd(c, $"SELECT 1 FROM {table} WHERE id = @id AND _deleted = 0", tx, ("@id", "")))
         {
             known = 0;
             foreach (var id in ids.Distinct())

@@ -1,4 +1,3 @@
-using System.Data.Common;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Ixvivik.Core.Formulas;
@@ -612,8 +611,8 @@ public sealed class RelationalEngine(Database db, UndoHistory? history = null)
                 // stays NULL, which is how unconvertible data ends up empty.
                 if (got.Ok && got.Value != null)
                 {
-                    ((DbParameter)upd.Parameters["@v"]).Value = got.Value;
-                    ((DbParameter)upd.Parameters["@id"]).Value = v.RecordId;
+                    upd.Parameters["@v"].Value = got.Value;
+                    upd.Parameters["@id"].Value = v.RecordId;
                     upd.ExecuteNonQuery();
                 }
             }
