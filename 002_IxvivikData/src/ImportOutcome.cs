@@ -1,11 +1,11 @@
 namespace Ixvivik.Data;
 
-/// <summary>What COPYIMPORTDATA created -- the collections that were filled, and how many
-/// of each. The map-binder uses it to tell the user what came in.</summary>
+/// <summary>What an import created -- the collections that were filled, and how many
+/// of each. The host uses it to tell the user what came in.</summary>
 public sealed record ImportedCollection(string Id, string Name, int Records);
 
 /// <summary>
-/// Collections are listed in creation order, so the first entry is the reference map's default;
+/// Collections are listed in creation order, so the first entry is the one to open first;
 /// when nothing was created, FirstCollectionId is null. ComputedFields defaults to zero and
 /// FormulaWarnings to an empty list unless set.
 /// </summary>
@@ -16,7 +16,7 @@ public sealed record ImportOutcome(
     int RecordsAddedByLinks,
     IReadOnlyList<string> Examples)
 {
-    /// <summary>The collection a reference map reads by default -- the first one made.</summary>
+    /// <summary>The collection to open first -- the first one made.</summary>
     public string? FirstCollectionId => Collections.Count > 0 ? Collections[0].Id : null;
 
     /// <summary>Formula fields that were wired and computed.</summary>

@@ -310,7 +310,7 @@ public sealed class ImportService(Database db, UndoHistory? history = null)
             var columns = target.Collection.Fields.Where(f => f.HasColumn).Select(f => (f.Id, f.ColumnName)).ToList();
             if (links.TryGetValue(target, out var pointers))
                 columns.AddRange(pointers.Select(l => (l.FieldId, l.FkColumn!)));
-            using var insert = InsertCommand(c, tx, target.Collection, columns.Select(col => col.Item2).ToList(), now);
+            using var insert = InsertCommand(c, tx, target.Collection, columns.Select(col => col.ColumnName).ToList(), now);
             using var record = Sql.Cmd(c,
                 "INSERT INTO _outbox(entity, op, collection_id, record_id, payload_json) VALUES('record', 'upsert', @c, @r, @p)", tx,
                 ("@c", target.Collection.Id), ("@r", null), ("@p", null));
@@ -324,8 +324,8 @@ public sealed class ImportService(Database db, UndoHistory? history = null)
                 var values = new Dictionary<string, object?>();
                 for (var ci = 0; ci < columns.Count; ci++)
                 {
-                    var value = pending.Values.GetValueOrDefault(columns[ci].Item1);
-                    values[columns[ci].Item1] = value;
+                    var value = pending.Values.GetValueOrDefault(columns[ci].Id);
+                    values[columns[ci].Id] = value;
                     insert.Parameters["@v" + ci].Value = value ?? DBNull.Value;
                 }
                 insert.ExecuteNonQuery();

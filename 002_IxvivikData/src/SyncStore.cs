@@ -226,8 +226,8 @@ public sealed class SyncStore
         {
             // Only plain fields with a column that really exists in the table are read, so a field
             // without a physical column does not break the SELECT.
-            var links = col.Fields.Where(f => f.HasColumn && f.Link == null && RelationalEngine.ColumnExists(c, tx, col.TableName, f.ColumnName)).ToList();
-            var extra = string.Join("", links.Select(f => ", " + Naming.Quote(f.ColumnName)));
+            var plain = col.Fields.Where(f => f.HasColumn && f.Link == null && RelationalEngine.ColumnExists(c, tx, col.TableName, f.ColumnName)).ToList();
+            var extra = string.Join("", plain.Select(f => ", " + Naming.Quote(f.ColumnName)));
             // The ids of live records are collected per collection so that link queueing only
             // points at records that are also queued.
             var ids = alive[col.Id] = new HashSet<string>(StringComparer.Ordinal);
@@ -239,9 +239,9 @@ public sealed class SyncStore
             {
                 var id = r.GetString(0);
                 var values = new Dictionary<string, object?>();
-                for (int i = 0; i < links.Count; i++)
+                for (int i = 0; i < plain.Count; i++)
                     if (!r.IsDBNull(i + 3))
-                        values[links[i].Id] = r.GetValue(i + 3);
+                        values[plain[i].Id] = r.GetValue(i + 3);
                 ids.Add(id);
                 // The links go out empty here. They are sent in a second upsert once every target
                 // record has already been queued.
@@ -309,9 +309,9 @@ public sealed class SyncStore
                 }
         }
 
-        foreach (var (id, (at, values, links0)) in pending)
-            if (values.Count > 0 || links0.Count > 0)
-                Sql.Outbox(c, tx, "record", "upsert", collection.Id, id, new { id, updatedAt = at, values, links = links0 });
+        foreach (var (id, (at, values, manyLinks)) in pending)
+            if (values.Count > 0 || manyLinks.Count > 0)
+                Sql.Outbox(c, tx, "record", "upsert", collection.Id, id, new { id, updatedAt = at, values, links = manyLinks });
 
         bool Resolves(Field field, string? target) =>
             target is not null && alive.TryGetValue(field.Link!.TargetCollectionId, out var to) && to.Contains(target);
