@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Ixvivik.Sync;
 
 /// <summary>
-/// Cambio local pendiente, en forma de cable (ver plan-sincronizacion.md). El
+/// Cambio local pendiente, en forma de cable. El
 /// <c>payload</c> es JSON tal cual lo devuelve la API de lectura del servidor del
 /// registro: el servidor sabe los campos, este cliente no.
 /// </summary>

@@ -21,7 +21,7 @@ public sealed class SyncService
         _transport = transport;
     }
 
-    // El estado/tooltip del ícono son compartidos (ver plan-sincronizacion.md):
+    // El estado/tooltip del ícono son compartidos:
     // todos los textos de sincronización pasan por el mismo Loc.T.
     public static string SyncingText => Loc.T("Sincronizando…");
 
