@@ -1,11 +1,11 @@
 namespace Ixvivik.Sync;
 
 /// <summary>
-/// Choice for combining this device's limit with the account's when linking.
+/// Choice for combining this device's catalog with the account's when linking.
 /// </summary>
 public enum LinkChoice
 {
-    /// <summary>Unir el límite de este equipo con el de la cuenta (no se pierde nada).</summary>
+    /// <summary>Unir el catálogo de este equipo con el de la cuenta (no se pierde nada).</summary>
     Join,
     /// <summary>Solo usar el de la cuenta; lo de este equipo no se mueve.</summary>
     UseAccount,
